@@ -1,0 +1,396 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Data.SqlClient;
+using System.IO;
+using System.Configuration;
+
+
+using LinqToExcel;
+
+namespace DataImporter
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            var appSettings = ConfigurationManager.AppSettings;
+
+            if (appSettings.Count == 0)
+            {
+                Console.WriteLine("AppSettings is empty.");
+            }
+            else
+            {
+                foreach (var key in appSettings.AllKeys)
+                {
+                    // The connection string value is masked so it does not appear in the console
+                    // output.
+                    Console.WriteLine("Key: {0} Value: {1}", key, key == "ConnectionString" ? "********" : appSettings[key]);
+                }
+            }
+
+            string cs = ConfigurationManager.AppSettings["ConnectionString"];
+            SqlConnection con = new SqlConnection(cs);
+            con.Open();
+            string sql = "select * from customtable where ctimportfolder<>'' and ctissystemtable=0";
+            Console.WriteLine("test - " + con.DataSource + ";" + con.Database);
+
+            SqlCommand cmd = new SqlCommand(sql, con);
+            SqlDataReader reader = cmd.ExecuteReader();
+            try
+            {
+                while (reader.Read())
+                {
+                    Console.WriteLine(String.Format("{0}, {1}, {2}",
+                        reader["CTName"], reader["ctdbname"], reader["ctimportfolder"]));
+                    String foldername = reader["ctimportfolder"].ToString();
+                    String ctid = reader["ctid"].ToString();
+                    // Files are picked by extension, and the comparison is case-sensitive, so a
+                    // name ending in ".CSV" is skipped. A missing folder throws and stops the
+                    // whole run.
+                    string[] files = Directory.GetFiles(foldername, "*.*");
+                    foreach (String file in files)
+                    {
+                        if (file.EndsWith(".csv") || file.EndsWith(".xls") || file.EndsWith(".xlsx"))
+                        {
+                            Console.WriteLine("file = " + file);
+                            // ProcessFile runs further commands on the same connection while this
+                            // reader is still open, so the connection must allow more than one
+                            // active result set.
+                            ProcessFile(con, ctid, file);
+                        }
+                    }
+
+                }
+            }
+            finally
+            {
+                // Always call Close when done reading.
+                reader.Close();
+            }
+            con.Close();
+            Console.WriteLine("Press any key to close");
+            Console.ReadKey();
+        }
+
+        private static void ProcessFile(SqlConnection conn, String ctid,string filename) {
+            String primaryFieldName1 = "";
+            String primaryFieldName2 = "";
+            int primaryField1 = 0;
+            int primaryField2 = 0;
+            int primaryFieldIndex1 = -1;
+            int primaryFieldIndex2 = -1;
+            String CTDBName = "";
+
+            bool CTDeleteBeforeImport = false;
+
+
+            // The isnull defaults give 0 and an empty name when a table has no key field
+            // configured. Id 0 is assumed never to match a real fiid, so the key-field indexes
+            // stay at -1.
+            String primaryFieldSQL = "select customtable.*,isnull(a.fiid,0) as primaryField1,isnull(b.fiid,0) as primaryField2, " + 
+                " isnull(a.finame,'') as primaryFieldName1,isnull(b.finame,'') as primaryFieldName2 " +
+                " from customtable " +
+                " left join fieldinfo a on a.fiid=CTPrimaryField1 left join fieldinfo b on b.fiid=CTPrimaryField2" +
+                " where ctid=@ctid";
+
+
+            Console.WriteLine("sql - " + primaryFieldSQL);
+            SqlCommand primaryFieldCommand = new SqlCommand(primaryFieldSQL, conn);
+            primaryFieldCommand.Parameters.Add("@ctid", System.Data.SqlDbType.NVarChar).Value = ctid;
+            SqlDataReader primaryFieldReader = primaryFieldCommand.ExecuteReader();
+            try
+            {
+                // ctid is treated as unique; if several records were returned, the last one read
+                // would supply the settings.
+                while (primaryFieldReader.Read())
+                {
+                    if (primaryFieldReader["CTDBName"]!=null)
+                       CTDBName = primaryFieldReader["CTDBName"].ToString();
+                    if (primaryFieldReader["CTDeleteBeforeImport"] != null)
+                        CTDeleteBeforeImport = (bool)primaryFieldReader["CTDeleteBeforeImport"];
+                    if (primaryFieldReader["primaryField1"] != null)
+                        primaryField1 = (int)primaryFieldReader["primaryField1"];
+                    if (primaryFieldReader["primaryField2"] != null)
+                        primaryField2 = (int)primaryFieldReader["primaryField2"];
+                    if (primaryFieldReader["primaryField1"] != null)
+                        primaryFieldName1 = primaryFieldReader["primaryFieldName1"].ToString();
+                    if (primaryFieldReader["primaryField2"] != null)
+                        primaryFieldName2 = primaryFieldReader["primaryFieldName2"].ToString();
+
+                    Console.WriteLine(String.Format("{0}, {1}, {2}",
+                        primaryFieldReader["CTName"], primaryField1, primaryField2));
+                }
+            }
+            finally
+            {
+                primaryFieldReader.Close();
+            }
+
+
+            // The truncate runs before the file is opened or read. If the file later fails to
+            // load, the table has already been emptied.
+            if (CTDeleteBeforeImport)
+            {
+                primaryFieldCommand.CommandText = "TRUNCATE TABLE " + CTDBName;
+                primaryFieldCommand.ExecuteNonQuery();
+            }
+
+
+           primaryFieldCommand.CommandText = "select * from fieldinfo where fiImportAlias<>'' and fiusage=@ctid";
+
+         
+
+            primaryFieldReader = primaryFieldCommand.ExecuteReader();
+
+
+            ExcelQueryFactory excel2 = new ExcelQueryFactory(filename);
+            excel2.ReadOnly = true;
+            // All sheet data is read into memory without a header. Row 0 is then treated as the
+            // header row whenever columns are matched by name.
+            List<RowNoHeader> h2 = excel2.WorksheetNoHeader().ToList();
+
+            int outputInt;
+
+
+            bool isAlias = false;
+            bool UseFieldIndex = true;
+
+            List<String> fieldNames = new List<String>();
+            List<int> fienames = new List<int>();
+            List<int> fieldIndex   = new List<int>();
+            List<String> fieldImportIndex = new List<String>();
+            /////////////////////////////////////
+            //    field/index matching
+            /////////////////////////////////////
+
+
+
+            try
+            {
+                while (primaryFieldReader.Read())
+                {
+                    if (primaryFieldReader["finame"] != null)
+                        fieldNames.Add(primaryFieldReader["finame"].ToString());
+                    if (primaryFieldReader["fiid"] != null)
+                        fienames.Add((int)primaryFieldReader["fiid"]);
+                    if (primaryFieldReader["fiImportAlias"] != null)
+                        fieldImportIndex.Add(primaryFieldReader["fiImportAlias"].ToString());
+                    // The key-field positions are indexes into this field list, not worksheet
+                    // columns. They are turned into columns through fieldIndex when the rows are
+                    // read.
+                    if (fienames[fienames.Count - 1] == primaryField1)
+                        primaryFieldIndex1 = fienames.Count - 1;
+                    if (fienames[fienames.Count - 1] == primaryField2)
+                        primaryFieldIndex2 = fienames.Count - 1;
+                    Console.WriteLine(String.Format("{0}, {1}, {2}",
+                        fieldNames[fieldNames.Count - 1], fienames[fienames.Count - 1],fieldImportIndex[fieldImportIndex.Count - 1]));
+
+                    isAlias = int.TryParse(fieldImportIndex[fieldImportIndex.Count - 1], out outputInt);
+                    if (isAlias )
+                        UseFieldIndex = false;
+
+                    // UseFieldIndex starts true and only ever turns false, so once one alias
+                    // parses as a number, every later field is taken by column number, and fields
+                    // read earlier have already been matched by header name.
+                    if (UseFieldIndex)
+                    {
+                        // Header matching always uses the first worksheet row. If no header equals
+                        // the alias, nothing is added for this field, so fieldIndex drops out of
+                        // step with fieldNames and fienames. If several headers match, it gets
+                        // more than one entry.
+                        for (int i = 0; i < h2[0].Count; i++)
+                        {
+                           
+                            if (h2[0][i] == fieldImportIndex[fieldImportIndex.Count - 1])
+                            {
+                               
+                                
+                                fieldIndex.Add(i);
+                            }
+                        }
+                    }
+                    else {
+                       
+                        fieldIndex.Add(int.Parse(fieldImportIndex[fieldImportIndex.Count - 1]));
+                    }
+
+
+
+                 }
+            }
+            finally
+            {
+                primaryFieldReader.Close();
+            }
+            int index = 0;
+            ///////////////////////////////////////
+            ///   process the new items
+            ///////////////////////////
+
+            
+            if (UseFieldIndex)
+                index = 1;
+            // Runs from the first data row to the second-to-last row, so the last worksheet row is
+            // never imported. Starting at 1 skips the header row when columns were matched by
+            // name; with numeric aliases the first row counts as data.
+            for (int row = index; row < h2.Count-1; row++)
+            {
+
+                Console.WriteLine("row=" + row );
+                bool ExistingRow = false;
+                string updateCommand = "";
+                int FKID = 1;
+                // A lookup uses both key fields only when both were found among the aliased
+                // fields. A second key on its own is never used, and with no key found every row
+                // is inserted as new.
+                if (primaryFieldIndex1>-1 && primaryFieldIndex2>-1)
+                {
+                    // The same command object is used for the table settings, the truncate, the
+                    // field list, the lookups and the writes. Parameters must be cleared before
+                    // each new text so that names from the previous row or query do not clash.
+                    primaryFieldCommand.Parameters.Clear();
+                    primaryFieldCommand.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data and " + 
+                        primaryFieldName2 + "=@field2Data ";
+                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = h2[row][primaryFieldIndex1].ToString();
+                    primaryFieldCommand.Parameters.Add("@field2Data", System.Data.SqlDbType.NVarChar).Value = h2[row][primaryFieldIndex2].ToString();
+                    try
+                    {
+                        primaryFieldReader = primaryFieldCommand.ExecuteReader();
+                        // If several records match the key fields, the last one read decides which
+                        // id is updated.
+                        while (primaryFieldReader.Read())
+                        {
+                            ExistingRow = true;
+                            FKID = (int)primaryFieldReader[CTDBName+"id"]; 
+                        }
+                    }
+                    finally
+                    {
+                        primaryFieldReader.Close();
+                    }
+
+                }
+                else if (primaryFieldIndex1>-1)
+                {
+                    primaryFieldCommand.Parameters.Clear();
+                    primaryFieldCommand.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data ";   
+                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = h2[row][primaryFieldIndex1].ToString();
+                    try
+                    {
+                        primaryFieldReader = primaryFieldCommand.ExecuteReader();
+                        while (primaryFieldReader.Read())
+                        {
+                            ExistingRow = true;
+                            FKID = (int)primaryFieldReader[CTDBName + "id"];
+                        }
+                    }
+                    finally
+                    {
+                        primaryFieldReader.Close();
+                    }
+                }
+
+                if (!ExistingRow)
+                {
+                    // Any parameters left from the key lookup are cleared here, so the loop
+                    // further down adds cell parameters to an empty list.
+                    primaryFieldCommand.Parameters.Clear();
+                    // The next id is one above the highest id in the table. FKID starts at 1, so
+                    // an empty table gets id 1; for example, a highest id of 41 gives 42.
+                    primaryFieldCommand.CommandText = "select top 1 * from " + CTDBName + " order by "+CTDBName+"id desc";
+
+
+                    try
+                    {
+                        primaryFieldReader = primaryFieldCommand.ExecuteReader();
+                        while (primaryFieldReader.Read())
+                        {
+                            FKID = (int)primaryFieldReader[CTDBName + "id"] + 1;
+                        }
+                    }
+                    finally
+                    {
+                        primaryFieldReader.Close();
+                    }
+                    primaryFieldCommand.Parameters.Clear();
+                }
+
+
+                 ////Collect Row Information
+
+
+
+
+            
+
+                string cellValue = "";
+                string sqlPostFieldsPart = "";
+                string updateValues = "";
+                string sqlPreFieldsPart = "";
+                for (int field = 0; field <= fienames.Count - 1; field++)
+                {
+                    // fieldIndex holds one entry per field, looked up by the same position as
+                    // fienames and fieldNames; the loop relies on every field having been matched
+                    // exactly once.
+                    if (fieldIndex[field] >-1)
+                    {
+                        cellValue = h2[row][fieldIndex[field]].ToString();
+                        // Empty cells are left out of both the insert and the update, so an update
+                        // never blanks an existing value.
+                        if (cellValue != "") { 
+
+                            if (ExistingRow)
+                            {
+                                updateValues = updateValues  + ","+fieldNames[field] + "=@" + fieldNames[field] ;
+
+                                primaryFieldCommand.Parameters.Add("@" + fieldNames[field], System.Data.SqlDbType.NVarChar).Value = cellValue;
+
+                            }
+                            else
+                            {
+                                sqlPreFieldsPart = sqlPreFieldsPart + ","+ fieldNames[field];
+                                sqlPostFieldsPart = sqlPostFieldsPart + ",@" + fieldNames[field];
+                                primaryFieldCommand.Parameters.Add("@" + fieldNames[field], System.Data.SqlDbType.NVarChar).Value = cellValue;
+                            }
+                            Console.WriteLine(updateValues);
+
+                        }
+                    }
+                }
+
+
+
+                if (!ExistingRow)
+                {
+                    // New rows always get fkid 0. The id comes from FKID, so the column list and
+                    // the value list both start with id and fkid before the fields gathered from
+                    // the row.
+                    updateCommand = "insert into " + CTDBName + " ("+ CTDBName+ "id,"+CTDBName + "fkid" + sqlPreFieldsPart 
+                        + ")  values (" + FKID.ToString() + ",0" + sqlPostFieldsPart + ")";
+
+                    Console.WriteLine("updateCommand="+ updateCommand);
+                }
+                else
+                {
+
+                    // The update also rewrites the id column to the value it already has and
+                    // resets the fkid column to 0. updateValues starts with a comma, so it can be
+                    // added straight after the fkid assignment.
+                    updateCommand = "update " + CTDBName + " set " + CTDBName + "id=" + FKID.ToString() + ","+ CTDBName + "fkid = 0" + updateValues + " where " + CTDBName + "id=" + FKID.ToString();
+                    Console.WriteLine("updateCommand=" + updateCommand);
+                }
+
+
+
+
+
+                primaryFieldCommand.CommandText = updateCommand;
+                primaryFieldCommand.ExecuteNonQuery();
+
+
+                }
+        }
+    }
+}
