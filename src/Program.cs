@@ -196,10 +196,10 @@ namespace DataImporter
                     // read earlier have already been matched by header name.
                     if (UseFieldIndex)
                     {
-                        // Header matching always uses the first worksheet row. If no header equals
-                        // the alias, nothing is added for this field, so fieldIndex drops out of
-                        // step with fieldNames and fienames. If several headers match, it gets
-                        // more than one entry.
+                        // Header matching always uses the first worksheet row. Each field gets one
+                        // entry: the first column whose header equals the alias, or -1 when none
+                        // does, so fieldIndex stays in step with fieldNames and fienames.
+                        fieldIndex.Add(-1);
                         for (int i = 0; i < h2[0].Count; i++)
                         {
                            
@@ -207,7 +207,8 @@ namespace DataImporter
                             {
                                
                                 
-                                fieldIndex.Add(i);
+                                fieldIndex[fieldIndex.Count - 1] = i;
+                                break;
                             }
                         }
                     }
@@ -232,10 +233,9 @@ namespace DataImporter
             
             if (UseFieldIndex)
                 index = 1;
-            // Runs from the first data row to the second-to-last row, so the last worksheet row is
-            // never imported. Starting at 1 skips the header row when columns were matched by
-            // name; with numeric aliases the first row counts as data.
-            for (int row = index; row < h2.Count-1; row++)
+            // Runs from the first data row to the last row. Starting at 1 skips the header row
+            // when columns were matched by name; with numeric aliases the first row counts as data.
+            for (int row = index; row < h2.Count; row++)
             {
 
                 Console.WriteLine("row=" + row );
@@ -253,8 +253,8 @@ namespace DataImporter
                     primaryFieldCommand.Parameters.Clear();
                     primaryFieldCommand.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data and " + 
                         primaryFieldName2 + "=@field2Data ";
-                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = h2[row][primaryFieldIndex1].ToString();
-                    primaryFieldCommand.Parameters.Add("@field2Data", System.Data.SqlDbType.NVarChar).Value = h2[row][primaryFieldIndex2].ToString();
+                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = h2[row][fieldIndex[primaryFieldIndex1]].ToString();
+                    primaryFieldCommand.Parameters.Add("@field2Data", System.Data.SqlDbType.NVarChar).Value = h2[row][fieldIndex[primaryFieldIndex2]].ToString();
                     try
                     {
                         primaryFieldReader = primaryFieldCommand.ExecuteReader();
@@ -276,7 +276,7 @@ namespace DataImporter
                 {
                     primaryFieldCommand.Parameters.Clear();
                     primaryFieldCommand.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data ";   
-                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = h2[row][primaryFieldIndex1].ToString();
+                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = h2[row][fieldIndex[primaryFieldIndex1]].ToString();
                     try
                     {
                         primaryFieldReader = primaryFieldCommand.ExecuteReader();
