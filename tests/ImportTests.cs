@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DataImporter.Tests
 {
-    // Each test starts the program through its entry point with its own App.config, in a new
+    // Each test starts the program through its entry point with the program's App.config, in a new
     // folder that holds importer.db and the import folder of the table person.
     public class ImportTests : IDisposable
     {
