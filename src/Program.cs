@@ -46,6 +46,7 @@ namespace DataImporter
                         reader["CTName"], reader["ctdbname"], reader["ctimportfolder"]));
                     String foldername = reader["ctimportfolder"].ToString();
                     String ctid = reader["ctid"].ToString();
+                    bool firstFile = true;
                     // Files are picked by extension, and the comparison is case-sensitive, so a
                     // name ending in ".CSV" is skipped. A missing folder throws and stops the
                     // whole run.
@@ -58,7 +59,8 @@ namespace DataImporter
                             // ProcessFile runs further commands on the same connection while this
                             // reader is still open, so the connection must allow more than one
                             // active result set.
-                            ProcessFile(con, ctid, file);
+                            ProcessFile(con, ctid, file, firstFile);
+                            firstFile = false;
                         }
                     }
 
@@ -74,7 +76,7 @@ namespace DataImporter
             Console.ReadKey();
         }
 
-        private static void ProcessFile(SqlConnection conn, String ctid,string filename) {
+        private static void ProcessFile(SqlConnection conn, String ctid,string filename, bool firstFile) {
             String primaryFieldName1 = "";
             String primaryFieldName2 = "";
             int primaryField1 = 0;
@@ -126,15 +128,6 @@ namespace DataImporter
             finally
             {
                 primaryFieldReader.Close();
-            }
-
-
-            // The truncate runs before the file is opened or read. If the file later fails to
-            // load, the table has already been emptied.
-            if (CTDeleteBeforeImport)
-            {
-                primaryFieldCommand.CommandText = "TRUNCATE TABLE " + CTDBName;
-                primaryFieldCommand.ExecuteNonQuery();
             }
 
 
@@ -224,6 +217,14 @@ namespace DataImporter
             finally
             {
                 primaryFieldReader.Close();
+            }
+            // The truncate runs once the file has been read and matched, and only before the
+            // table's first file, so a file that fails to load leaves the table as it was and
+            // later files do not erase the earlier ones.
+            if (CTDeleteBeforeImport && firstFile)
+            {
+                primaryFieldCommand.CommandText = "TRUNCATE TABLE " + CTDBName;
+                primaryFieldCommand.ExecuteNonQuery();
             }
             int index = 0;
             ///////////////////////////////////////

@@ -88,14 +88,23 @@ namespace DataImporter.Tests
         }
 
         [Fact]
-        public void EmptiesTheTableBeforeImportWhenSetTo()
+        public void EmptiesTheTableOnceBeforeImportWhenSetToAndNotForAFileThatFailsToLoad()
         {
             Sql("update customtable set ctdeletebeforeimport = 1; insert into person values (1, 0, 'Z9', 'Zed', 'Paris');");
             File.WriteAllText("import/people.csv", "Code,Name,City\nA1,Ann,Oslo\n");
+            File.WriteAllText("import/more.csv", "Code,Name,City\nB2,Bob,Bergen\n");
 
             Run();
 
-            Assert.Equal(new[] { "1|0|A1|Ann|Oslo" }, People());
+            // The folder's order gives the ids, so only the codes are compared.
+            Assert.Equal(new[] { "A1", "B2" }, Sql("select code from person order by code"));
+
+            Directory.Delete("import", true);
+            Directory.CreateDirectory("import");
+            File.WriteAllText("import/people.xlsx", "not a workbook");
+
+            Assert.ThrowsAny<Exception>(() => Run());
+            Assert.Equal(2, People().Count);
         }
 
         [Fact]
