@@ -226,6 +226,12 @@ namespace DataImporter
                 primaryFieldCommand.CommandText = "TRUNCATE TABLE " + CTDBName;
                 primaryFieldCommand.ExecuteNonQuery();
             }
+            // A key field whose header is missing from the file is treated like a key field
+            // with no import alias.
+            if (primaryFieldIndex1 > -1 && fieldIndex[primaryFieldIndex1] == -1)
+                primaryFieldIndex1 = -1;
+            if (primaryFieldIndex2 > -1 && fieldIndex[primaryFieldIndex2] == -1)
+                primaryFieldIndex2 = -1;
             int index = 0;
             ///////////////////////////////////////
             ///   process the new items
@@ -244,8 +250,8 @@ namespace DataImporter
                 string updateCommand = "";
                 int FKID = 1;
                 // A lookup uses both key fields only when both were found among the aliased
-                // fields. A second key on its own is never used, and with no key found every row
-                // is inserted as new.
+                // fields and the file's headers. A second key on its own is never used, and with no
+                // key found every row is inserted as new.
                 if (primaryFieldIndex1>-1 && primaryFieldIndex2>-1)
                 {
                     // The same command object is used for the table settings, the truncate, the

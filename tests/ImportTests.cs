@@ -108,13 +108,13 @@ namespace DataImporter.Tests
         }
 
         [Fact]
-        public void LeavesOutAFieldWhoseHeaderIsMissing()
+        public void LeavesOutAKeyFieldWhoseHeaderIsMissingAndTakesTheFirstOfTwoMatchingHeaders()
         {
-            File.WriteAllText("import/people.csv", "City,Code\nOslo,A1\n");
+            File.WriteAllText("import/people.csv", "Name,City,Name\nAnn,Oslo,Bob\n");
 
             Run();
 
-            Assert.Equal(new[] { "1|0|A1|NULL|Oslo" }, People());
+            Assert.Equal(new[] { "1|0|NULL|Ann|Oslo" }, People());
         }
 
         private static string Run()
