@@ -47,13 +47,12 @@ namespace DataImporter
                     String foldername = reader["ctimportfolder"].ToString();
                     String ctid = reader["ctid"].ToString();
                     bool firstFile = true;
-                    // Files are picked by extension, and the comparison is case-sensitive, so a
-                    // name ending in ".CSV" is skipped. A missing folder throws and stops the
-                    // whole run.
+                    // Files are picked by extension, in any case. A missing folder throws and
+                    // stops the whole run.
                     string[] files = Directory.GetFiles(foldername, "*.*");
                     foreach (String file in files)
                     {
-                        if (file.EndsWith(".csv") || file.EndsWith(".xls") || file.EndsWith(".xlsx"))
+                        if (file.EndsWith(".csv", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".xls", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
                         {
                             Console.WriteLine("file = " + file);
                             // ProcessFile runs further commands on the same connection while this

@@ -1,6 +1,7 @@
 // Stand-in for LinqToExcel, which is not served here and whose OLE DB provider runs on Windows
 // only: with only the members the program calls, it reads the first worksheet of an .xls or .xlsx
 // file, or a .csv file, through ExcelDataReader.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -44,7 +45,7 @@ namespace LinqToExcel
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var rows = new List<RowNoHeader>();
             using (FileStream stream = File.OpenRead(fileName))
-            using (IExcelDataReader reader = fileName.EndsWith(".csv") ? ExcelReaderFactory.CreateCsvReader(stream) : ExcelReaderFactory.CreateReader(stream))
+            using (IExcelDataReader reader = fileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase) ? ExcelReaderFactory.CreateCsvReader(stream) : ExcelReaderFactory.CreateReader(stream))
             {
                 while (reader.Read())
                 {
