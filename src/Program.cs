@@ -137,11 +137,11 @@ namespace DataImporter
             primaryFieldReader = primaryFieldCommand.ExecuteReader();
 
 
-            ExcelQueryFactory excel2 = new ExcelQueryFactory(filename);
-            excel2.ReadOnly = true;
+            ExcelQueryFactory excel = new ExcelQueryFactory(filename);
+            excel.ReadOnly = true;
             // All sheet data is read into memory without a header. Row 0 is then treated as the
             // header row whenever columns are matched by name.
-            List<RowNoHeader> h2 = excel2.WorksheetNoHeader().ToList();
+            List<RowNoHeader> rows = excel.WorksheetNoHeader().ToList();
 
             int outputInt;
 
@@ -192,10 +192,10 @@ namespace DataImporter
                         // entry: the first column whose header equals the alias, or -1 when none
                         // does, so fieldIndex stays in step with fieldNames and fienames.
                         fieldIndex.Add(-1);
-                        for (int i = 0; i < h2[0].Count; i++)
+                        for (int i = 0; i < rows[0].Count; i++)
                         {
                            
-                            if (h2[0][i] == fieldImportIndex[fieldImportIndex.Count - 1])
+                            if (rows[0][i] == fieldImportIndex[fieldImportIndex.Count - 1])
                             {
                                
                                 
@@ -241,7 +241,7 @@ namespace DataImporter
                 index = 1;
             // Runs from the first data row to the last row. Starting at 1 skips the header row
             // when columns were matched by name; with numeric aliases the first row counts as data.
-            for (int row = index; row < h2.Count; row++)
+            for (int row = index; row < rows.Count; row++)
             {
 
                 Console.WriteLine("row=" + row );
@@ -259,8 +259,8 @@ namespace DataImporter
                     primaryFieldCommand.Parameters.Clear();
                     primaryFieldCommand.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data and " + 
                         primaryFieldName2 + "=@field2Data ";
-                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = h2[row][fieldIndex[primaryFieldIndex1]].ToString();
-                    primaryFieldCommand.Parameters.Add("@field2Data", System.Data.SqlDbType.NVarChar).Value = h2[row][fieldIndex[primaryFieldIndex2]].ToString();
+                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = rows[row][fieldIndex[primaryFieldIndex1]].ToString();
+                    primaryFieldCommand.Parameters.Add("@field2Data", System.Data.SqlDbType.NVarChar).Value = rows[row][fieldIndex[primaryFieldIndex2]].ToString();
                     try
                     {
                         primaryFieldReader = primaryFieldCommand.ExecuteReader();
@@ -282,7 +282,7 @@ namespace DataImporter
                 {
                     primaryFieldCommand.Parameters.Clear();
                     primaryFieldCommand.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data ";   
-                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = h2[row][fieldIndex[primaryFieldIndex1]].ToString();
+                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = rows[row][fieldIndex[primaryFieldIndex1]].ToString();
                     try
                     {
                         primaryFieldReader = primaryFieldCommand.ExecuteReader();
@@ -342,7 +342,7 @@ namespace DataImporter
                     // exactly once.
                     if (fieldIndex[field] >-1)
                     {
-                        cellValue = h2[row][fieldIndex[field]].ToString();
+                        cellValue = rows[row][fieldIndex[field]].ToString();
                         // Empty cells are left out of both the insert and the update, so an update
                         // never blanks an existing value.
                         if (cellValue != "") { 
