@@ -150,9 +150,9 @@ namespace DataImporter
             bool UseFieldIndex = true;
 
             List<String> fieldNames = new List<String>();
-            List<int> fienames = new List<int>();
+            List<int> fieldIds = new List<int>();
             List<int> fieldIndex   = new List<int>();
-            List<String> fieldImportIndex = new List<String>();
+            List<String> fieldImportAliases = new List<String>();
             /////////////////////////////////////
             //    field/index matching
             /////////////////////////////////////
@@ -166,20 +166,20 @@ namespace DataImporter
                     if (primaryFieldReader["finame"] != null)
                         fieldNames.Add(primaryFieldReader["finame"].ToString());
                     if (primaryFieldReader["fiid"] != null)
-                        fienames.Add((int)primaryFieldReader["fiid"]);
+                        fieldIds.Add((int)primaryFieldReader["fiid"]);
                     if (primaryFieldReader["fiImportAlias"] != null)
-                        fieldImportIndex.Add(primaryFieldReader["fiImportAlias"].ToString());
+                        fieldImportAliases.Add(primaryFieldReader["fiImportAlias"].ToString());
                     // The key-field positions are indexes into this field list, not worksheet
                     // columns. They are turned into columns through fieldIndex when the rows are
                     // read.
-                    if (fienames[fienames.Count - 1] == primaryField1)
-                        primaryFieldIndex1 = fienames.Count - 1;
-                    if (fienames[fienames.Count - 1] == primaryField2)
-                        primaryFieldIndex2 = fienames.Count - 1;
+                    if (fieldIds[fieldIds.Count - 1] == primaryField1)
+                        primaryFieldIndex1 = fieldIds.Count - 1;
+                    if (fieldIds[fieldIds.Count - 1] == primaryField2)
+                        primaryFieldIndex2 = fieldIds.Count - 1;
                     Console.WriteLine(String.Format("{0}, {1}, {2}",
-                        fieldNames[fieldNames.Count - 1], fienames[fienames.Count - 1],fieldImportIndex[fieldImportIndex.Count - 1]));
+                        fieldNames[fieldNames.Count - 1], fieldIds[fieldIds.Count - 1],fieldImportAliases[fieldImportAliases.Count - 1]));
 
-                    isAlias = int.TryParse(fieldImportIndex[fieldImportIndex.Count - 1], out outputInt);
+                    isAlias = int.TryParse(fieldImportAliases[fieldImportAliases.Count - 1], out outputInt);
                     if (isAlias )
                         UseFieldIndex = false;
 
@@ -190,12 +190,12 @@ namespace DataImporter
                     {
                         // Header matching always uses the first worksheet row. Each field gets one
                         // entry: the first column whose header equals the alias, or -1 when none
-                        // does, so fieldIndex stays in step with fieldNames and fienames.
+                        // does, so fieldIndex stays in step with fieldNames and fieldIds.
                         fieldIndex.Add(-1);
                         for (int i = 0; i < rows[0].Count; i++)
                         {
                            
-                            if (rows[0][i] == fieldImportIndex[fieldImportIndex.Count - 1])
+                            if (rows[0][i] == fieldImportAliases[fieldImportAliases.Count - 1])
                             {
                                
                                 
@@ -206,7 +206,7 @@ namespace DataImporter
                     }
                     else {
                        
-                        fieldIndex.Add(int.Parse(fieldImportIndex[fieldImportIndex.Count - 1]));
+                        fieldIndex.Add(int.Parse(fieldImportAliases[fieldImportAliases.Count - 1]));
                     }
 
 
@@ -335,10 +335,10 @@ namespace DataImporter
                 string sqlPostFieldsPart = "";
                 string updateValues = "";
                 string sqlPreFieldsPart = "";
-                for (int field = 0; field <= fienames.Count - 1; field++)
+                for (int field = 0; field <= fieldIds.Count - 1; field++)
                 {
                     // fieldIndex holds one entry per field, looked up by the same position as
-                    // fienames and fieldNames; the loop relies on every field having been matched
+                    // fieldIds and fieldNames; the loop relies on every field having been matched
                     // exactly once.
                     if (fieldIndex[field] >-1)
                     {
