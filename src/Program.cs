@@ -247,7 +247,7 @@ namespace DataImporter
                 Console.WriteLine("row=" + row );
                 bool ExistingRow = false;
                 string updateCommand = "";
-                int FKID = 1;
+                int rowId = 1;
                 // A lookup uses both key fields only when both were found among the aliased
                 // fields and the file's headers. A second key on its own is never used, and with no
                 // key found every row is inserted as new.
@@ -269,7 +269,7 @@ namespace DataImporter
                         while (primaryFieldReader.Read())
                         {
                             ExistingRow = true;
-                            FKID = (int)primaryFieldReader[CTDBName+"id"]; 
+                            rowId = (int)primaryFieldReader[CTDBName+"id"]; 
                         }
                     }
                     finally
@@ -289,7 +289,7 @@ namespace DataImporter
                         while (primaryFieldReader.Read())
                         {
                             ExistingRow = true;
-                            FKID = (int)primaryFieldReader[CTDBName + "id"];
+                            rowId = (int)primaryFieldReader[CTDBName + "id"];
                         }
                     }
                     finally
@@ -303,7 +303,7 @@ namespace DataImporter
                     // Any parameters left from the key lookup are cleared here, so the loop
                     // further down adds cell parameters to an empty list.
                     primaryFieldCommand.Parameters.Clear();
-                    // The next id is one above the highest id in the table. FKID starts at 1, so
+                    // The next id is one above the highest id in the table. rowId starts at 1, so
                     // an empty table gets id 1; for example, a highest id of 41 gives 42.
                     primaryFieldCommand.CommandText = "select top 1 * from " + CTDBName + " order by "+CTDBName+"id desc";
 
@@ -313,7 +313,7 @@ namespace DataImporter
                         primaryFieldReader = primaryFieldCommand.ExecuteReader();
                         while (primaryFieldReader.Read())
                         {
-                            FKID = (int)primaryFieldReader[CTDBName + "id"] + 1;
+                            rowId = (int)primaryFieldReader[CTDBName + "id"] + 1;
                         }
                     }
                     finally
@@ -370,11 +370,11 @@ namespace DataImporter
 
                 if (!ExistingRow)
                 {
-                    // New rows always get fkid 0. The id comes from FKID, so the column list and
+                    // New rows always get fkid 0. The id comes from rowId, so the column list and
                     // the value list both start with id and fkid before the fields gathered from
                     // the row.
                     updateCommand = "insert into " + CTDBName + " ("+ CTDBName+ "id,"+CTDBName + "fkid" + sqlPreFieldsPart 
-                        + ")  values (" + FKID.ToString() + ",0" + sqlPostFieldsPart + ")";
+                        + ")  values (" + rowId.ToString() + ",0" + sqlPostFieldsPart + ")";
 
                     Console.WriteLine("updateCommand="+ updateCommand);
                 }
@@ -384,7 +384,7 @@ namespace DataImporter
                     // The update also rewrites the id column to the value it already has and
                     // resets the fkid column to 0. updateValues starts with a comma, so it can be
                     // added straight after the fkid assignment.
-                    updateCommand = "update " + CTDBName + " set " + CTDBName + "id=" + FKID.ToString() + ","+ CTDBName + "fkid = 0" + updateValues + " where " + CTDBName + "id=" + FKID.ToString();
+                    updateCommand = "update " + CTDBName + " set " + CTDBName + "id=" + rowId.ToString() + ","+ CTDBName + "fkid = 0" + updateValues + " where " + CTDBName + "id=" + rowId.ToString();
                     Console.WriteLine("updateCommand=" + updateCommand);
                 }
 
