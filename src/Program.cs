@@ -143,11 +143,7 @@ namespace DataImporter
             // header row whenever columns are matched by name.
             List<RowNoHeader> rows = excel.WorksheetNoHeader().ToList();
 
-            int outputInt;
-
-
-            bool isAlias = false;
-            bool UseFieldIndex = true;
+            bool UseHeaderNames = true;
 
             List<String> fieldNames = new List<String>();
             List<int> fieldIds = new List<int>();
@@ -179,14 +175,13 @@ namespace DataImporter
                     Console.WriteLine(String.Format("{0}, {1}, {2}",
                         fieldNames[fieldNames.Count - 1], fieldIds[fieldIds.Count - 1],fieldImportAliases[fieldImportAliases.Count - 1]));
 
-                    isAlias = int.TryParse(fieldImportAliases[fieldImportAliases.Count - 1], out outputInt);
-                    if (isAlias )
-                        UseFieldIndex = false;
+                    if (int.TryParse(fieldImportAliases[fieldImportAliases.Count - 1], out _))
+                        UseHeaderNames = false;
 
-                    // UseFieldIndex starts true and only ever turns false, so once one alias
+                    // UseHeaderNames starts true and only ever turns false, so once one alias
                     // parses as a number, every later field is taken by column number, and fields
                     // read earlier have already been matched by header name.
-                    if (UseFieldIndex)
+                    if (UseHeaderNames)
                     {
                         // Header matching always uses the first worksheet row. Each field gets one
                         // entry: the first column whose header equals the alias, or -1 when none
@@ -237,7 +232,7 @@ namespace DataImporter
             ///////////////////////////
 
             
-            if (UseFieldIndex)
+            if (UseHeaderNames)
                 index = 1;
             // Runs from the first data row to the last row. Starting at 1 skips the header row
             // when columns were matched by name; with numeric aliases the first row counts as data.
