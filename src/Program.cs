@@ -98,43 +98,43 @@ namespace DataImporter
 
 
             Console.WriteLine("sql - " + primaryFieldSQL);
-            SqlCommand primaryFieldCommand = new SqlCommand(primaryFieldSQL, conn);
-            primaryFieldCommand.Parameters.Add("@ctid", System.Data.SqlDbType.NVarChar).Value = ctid;
-            SqlDataReader primaryFieldReader = primaryFieldCommand.ExecuteReader();
+            SqlCommand command = new SqlCommand(primaryFieldSQL, conn);
+            command.Parameters.Add("@ctid", System.Data.SqlDbType.NVarChar).Value = ctid;
+            SqlDataReader reader = command.ExecuteReader();
             try
             {
                 // ctid is treated as unique; if several records were returned, the last one read
                 // would supply the settings.
-                while (primaryFieldReader.Read())
+                while (reader.Read())
                 {
-                    if (primaryFieldReader["CTDBName"]!=null)
-                       CTDBName = primaryFieldReader["CTDBName"].ToString();
-                    if (primaryFieldReader["CTDeleteBeforeImport"] != null)
-                        CTDeleteBeforeImport = (bool)primaryFieldReader["CTDeleteBeforeImport"];
-                    if (primaryFieldReader["primaryField1"] != null)
-                        primaryField1 = (int)primaryFieldReader["primaryField1"];
-                    if (primaryFieldReader["primaryField2"] != null)
-                        primaryField2 = (int)primaryFieldReader["primaryField2"];
-                    if (primaryFieldReader["primaryField1"] != null)
-                        primaryFieldName1 = primaryFieldReader["primaryFieldName1"].ToString();
-                    if (primaryFieldReader["primaryField2"] != null)
-                        primaryFieldName2 = primaryFieldReader["primaryFieldName2"].ToString();
+                    if (reader["CTDBName"]!=null)
+                       CTDBName = reader["CTDBName"].ToString();
+                    if (reader["CTDeleteBeforeImport"] != null)
+                        CTDeleteBeforeImport = (bool)reader["CTDeleteBeforeImport"];
+                    if (reader["primaryField1"] != null)
+                        primaryField1 = (int)reader["primaryField1"];
+                    if (reader["primaryField2"] != null)
+                        primaryField2 = (int)reader["primaryField2"];
+                    if (reader["primaryField1"] != null)
+                        primaryFieldName1 = reader["primaryFieldName1"].ToString();
+                    if (reader["primaryField2"] != null)
+                        primaryFieldName2 = reader["primaryFieldName2"].ToString();
 
                     Console.WriteLine(String.Format("{0}, {1}, {2}",
-                        primaryFieldReader["CTName"], primaryField1, primaryField2));
+                        reader["CTName"], primaryField1, primaryField2));
                 }
             }
             finally
             {
-                primaryFieldReader.Close();
+                reader.Close();
             }
 
 
-           primaryFieldCommand.CommandText = "select * from fieldinfo where fiImportAlias<>'' and fiusage=@ctid";
+           command.CommandText = "select * from fieldinfo where fiImportAlias<>'' and fiusage=@ctid";
 
          
 
-            primaryFieldReader = primaryFieldCommand.ExecuteReader();
+            reader = command.ExecuteReader();
 
 
             ExcelQueryFactory excel = new ExcelQueryFactory(filename);
@@ -157,14 +157,14 @@ namespace DataImporter
 
             try
             {
-                while (primaryFieldReader.Read())
+                while (reader.Read())
                 {
-                    if (primaryFieldReader["finame"] != null)
-                        fieldNames.Add(primaryFieldReader["finame"].ToString());
-                    if (primaryFieldReader["fiid"] != null)
-                        fieldIds.Add((int)primaryFieldReader["fiid"]);
-                    if (primaryFieldReader["fiImportAlias"] != null)
-                        fieldImportAliases.Add(primaryFieldReader["fiImportAlias"].ToString());
+                    if (reader["finame"] != null)
+                        fieldNames.Add(reader["finame"].ToString());
+                    if (reader["fiid"] != null)
+                        fieldIds.Add((int)reader["fiid"]);
+                    if (reader["fiImportAlias"] != null)
+                        fieldImportAliases.Add(reader["fiImportAlias"].ToString());
                     // The key-field positions are indexes into this field list, not worksheet
                     // columns. They are turned into columns through fieldIndex when the rows are
                     // read.
@@ -210,15 +210,15 @@ namespace DataImporter
             }
             finally
             {
-                primaryFieldReader.Close();
+                reader.Close();
             }
             // The truncate runs once the file has been read and matched, and only before the
             // table's first file, so a file that fails to load leaves the table as it was and
             // later files do not erase the earlier ones.
             if (CTDeleteBeforeImport && firstFile)
             {
-                primaryFieldCommand.CommandText = "TRUNCATE TABLE " + CTDBName;
-                primaryFieldCommand.ExecuteNonQuery();
+                command.CommandText = "TRUNCATE TABLE " + CTDBName;
+                command.ExecuteNonQuery();
             }
             // A key field whose header is missing from the file is treated like a key field
             // with no import alias.
@@ -251,45 +251,45 @@ namespace DataImporter
                     // The same command object is used for the table settings, the truncate, the
                     // field list, the lookups and the writes. Parameters must be cleared before
                     // each new text so that names from the previous row or query do not clash.
-                    primaryFieldCommand.Parameters.Clear();
-                    primaryFieldCommand.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data and " + 
+                    command.Parameters.Clear();
+                    command.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data and " + 
                         primaryFieldName2 + "=@field2Data ";
-                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = rows[row][fieldIndex[primaryFieldIndex1]].ToString();
-                    primaryFieldCommand.Parameters.Add("@field2Data", System.Data.SqlDbType.NVarChar).Value = rows[row][fieldIndex[primaryFieldIndex2]].ToString();
+                    command.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = rows[row][fieldIndex[primaryFieldIndex1]].ToString();
+                    command.Parameters.Add("@field2Data", System.Data.SqlDbType.NVarChar).Value = rows[row][fieldIndex[primaryFieldIndex2]].ToString();
                     try
                     {
-                        primaryFieldReader = primaryFieldCommand.ExecuteReader();
+                        reader = command.ExecuteReader();
                         // If several records match the key fields, the last one read decides which
                         // id is updated.
-                        while (primaryFieldReader.Read())
+                        while (reader.Read())
                         {
                             ExistingRow = true;
-                            rowId = (int)primaryFieldReader[CTDBName+"id"]; 
+                            rowId = (int)reader[CTDBName+"id"]; 
                         }
                     }
                     finally
                     {
-                        primaryFieldReader.Close();
+                        reader.Close();
                     }
 
                 }
                 else if (primaryFieldIndex1>-1)
                 {
-                    primaryFieldCommand.Parameters.Clear();
-                    primaryFieldCommand.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data ";   
-                    primaryFieldCommand.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = rows[row][fieldIndex[primaryFieldIndex1]].ToString();
+                    command.Parameters.Clear();
+                    command.CommandText = "select * from " + CTDBName + " where " + primaryFieldName1 + "=@field1Data ";   
+                    command.Parameters.Add("@field1Data", System.Data.SqlDbType.NVarChar).Value = rows[row][fieldIndex[primaryFieldIndex1]].ToString();
                     try
                     {
-                        primaryFieldReader = primaryFieldCommand.ExecuteReader();
-                        while (primaryFieldReader.Read())
+                        reader = command.ExecuteReader();
+                        while (reader.Read())
                         {
                             ExistingRow = true;
-                            rowId = (int)primaryFieldReader[CTDBName + "id"];
+                            rowId = (int)reader[CTDBName + "id"];
                         }
                     }
                     finally
                     {
-                        primaryFieldReader.Close();
+                        reader.Close();
                     }
                 }
 
@@ -297,25 +297,25 @@ namespace DataImporter
                 {
                     // Any parameters left from the key lookup are cleared here, so the loop
                     // further down adds cell parameters to an empty list.
-                    primaryFieldCommand.Parameters.Clear();
+                    command.Parameters.Clear();
                     // The next id is one above the highest id in the table. rowId starts at 1, so
                     // an empty table gets id 1; for example, a highest id of 41 gives 42.
-                    primaryFieldCommand.CommandText = "select top 1 * from " + CTDBName + " order by "+CTDBName+"id desc";
+                    command.CommandText = "select top 1 * from " + CTDBName + " order by "+CTDBName+"id desc";
 
 
                     try
                     {
-                        primaryFieldReader = primaryFieldCommand.ExecuteReader();
-                        while (primaryFieldReader.Read())
+                        reader = command.ExecuteReader();
+                        while (reader.Read())
                         {
-                            rowId = (int)primaryFieldReader[CTDBName + "id"] + 1;
+                            rowId = (int)reader[CTDBName + "id"] + 1;
                         }
                     }
                     finally
                     {
-                        primaryFieldReader.Close();
+                        reader.Close();
                     }
-                    primaryFieldCommand.Parameters.Clear();
+                    command.Parameters.Clear();
                 }
 
 
@@ -346,14 +346,14 @@ namespace DataImporter
                             {
                                 updateValues = updateValues  + ","+fieldNames[field] + "=@" + fieldNames[field] ;
 
-                                primaryFieldCommand.Parameters.Add("@" + fieldNames[field], System.Data.SqlDbType.NVarChar).Value = cellValue;
+                                command.Parameters.Add("@" + fieldNames[field], System.Data.SqlDbType.NVarChar).Value = cellValue;
 
                             }
                             else
                             {
                                 sqlPreFieldsPart = sqlPreFieldsPart + ","+ fieldNames[field];
                                 sqlPostFieldsPart = sqlPostFieldsPart + ",@" + fieldNames[field];
-                                primaryFieldCommand.Parameters.Add("@" + fieldNames[field], System.Data.SqlDbType.NVarChar).Value = cellValue;
+                                command.Parameters.Add("@" + fieldNames[field], System.Data.SqlDbType.NVarChar).Value = cellValue;
                             }
                             Console.WriteLine(updateValues);
 
@@ -387,8 +387,8 @@ namespace DataImporter
 
 
 
-                primaryFieldCommand.CommandText = updateCommand;
-                primaryFieldCommand.ExecuteNonQuery();
+                command.CommandText = updateCommand;
+                command.ExecuteNonQuery();
 
 
                 }
